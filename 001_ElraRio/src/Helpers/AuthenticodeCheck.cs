@@ -14,18 +14,19 @@ internal static class AuthenticodeCheck
     private static readonly Guid WintrustActionGenericVerifyV2 = new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
     private static readonly IntPtr InvalidHandleValue = new(-1);
     private const uint WtdUiNone = 2;
-    private const uint WtdRevokeNone = 0;
+    private const uint WtdRevokeWholeChain = 1;
     private const uint WtdChoiceFile = 1;
     private const uint WtdStateActionVerify = 1;
     private const uint WtdStateActionClose = 2;
     private const uint WtdSaferFlag = 0x100;
     /// <summary>
-    /// Combined with the revocation setting below, no revocation check is made.
+    /// Combined with the revocation setting below, every certificate but the root is checked for
+    /// revocation, fetching the revocation data online when it is not cached.
     /// </summary>
-    private const uint WtdCacheOnlyUrlRetrieval = 0x00001000;
+    private const uint WtdRevocationCheckChainExcludeRoot = 0x00000080;
 
-    /// <summary>True only if WinVerifyTrust confirms a complete, unexpired Authenticode chain to a
-    /// trusted root and the signer CN can be read; the CN is surfaced for the audit log.</summary>
+    /// <summary>True only if WinVerifyTrust confirms a complete, unexpired, unrevoked Authenticode
+    /// chain to a trusted root and the signer CN can be read; the CN is surfaced for the audit log.</summary>
     public static (bool Trusted, string? Signer) IsChainTrustedSigned(string path)
     {
         // The OS verdict comes first. The signer name is read only after the file passed, and only
@@ -69,11 +70,11 @@ internal static class AuthenticodeCheck
             {
                 cbStruct = (uint)Marshal.SizeOf<WintrustData>(),
                 dwUIChoice = WtdUiNone,
-                fdwRevocationChecks = WtdRevokeNone,
+                fdwRevocationChecks = WtdRevokeWholeChain,
                 dwUnionChoice = WtdChoiceFile,
                 pFile = fileInfoPtr,
                 dwStateAction = WtdStateActionVerify,
-                dwProvFlags = WtdSaferFlag | WtdCacheOnlyUrlRetrieval,
+                dwProvFlags = WtdSaferFlag | WtdRevocationCheckChainExcludeRoot,
             };
             var actionId = WintrustActionGenericVerifyV2;
             // Zero means the chain verified. Any nonzero status, including the -1 from the catch
