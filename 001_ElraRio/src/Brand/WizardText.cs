@@ -119,7 +119,7 @@ internal static class WizardText
     {
         // Supported trims and matches case-insensitively, so " FR " resolves to "fr". Unknown
         // values fall through to the prefs file.
-        if (Supported(Environment.GetEnvironmentVariable(OverrideVariable)) is string jam) return jam;
+        if (Supported(Environment.GetEnvironmentVariable(OverrideVariable)) is string fromOverride) return fromOverride;
 
         // The app's real choice lives in Settings → Language, persisted to
         // %LOCALAPPDATA%\ElraRio\app_prefs.json ("Language"; "" = automatic).

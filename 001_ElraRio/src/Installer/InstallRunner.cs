@@ -29,14 +29,14 @@ internal static class InstallRunner
     /// Never throws — the window treats this as the whole error channel.</summary>
     internal static async Task<string?> RunAsync(string payloadDir, Action<string> log)
     {
-        string msi = Path.Combine(payloadDir, "ElraRioApp-win-Setup.exe");
-        if (!File.Exists(msi))
+        string appSetup = Path.Combine(payloadDir, "ElraRioApp-win-Setup.exe");
+        if (!File.Exists(appSetup))
             return WizardText.T("i_err_payload_missing");
 
         log(WizardText.T("i_log_installing"));
         // A process that cannot start returns -1 and a timeout returns -2. Both count as failure,
         // with the code shown to the user.
-        int setupCode = await RunProcessAsync(msi, "--silent", TimeSpan.FromMinutes(15)).ConfigureAwait(false);
+        int setupCode = await RunProcessAsync(appSetup, "--silent", TimeSpan.FromMinutes(15)).ConfigureAwait(false);
         if (setupCode != 0)
         {
             log(WizardText.F("i_log_setup_code", setupCode));

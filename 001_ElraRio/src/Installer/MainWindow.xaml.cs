@@ -54,10 +54,10 @@ namespace ElraRio.Installer
 
         private static string WhatThisDoes(bool driverNeeded)
         {
-            string a = WizardText.T("i_what_body");
+            string body = WizardText.T("i_what_body");
             if (!driverNeeded)
             {
-                return a;
+                return body;
             }
             // Sentences are joined with a space, except in the CJK
             // languages, which use none.
@@ -65,7 +65,7 @@ namespace ElraRio.Installer
                        || WizardText.Code == "zh-Hant";
             // For example, "A." and "B." become "A. B." in most languages but "A.B." in ja,
             // zh-Hans and zh-Hant.
-            return a + (cjk ? "" : " ") + WizardText.T("i_what_driver");
+            return body + (cjk ? "" : " ") + WizardText.T("i_what_driver");
         }
 
         // Dragging the title bar moves the borderless window.
