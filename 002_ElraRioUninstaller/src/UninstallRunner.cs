@@ -232,7 +232,7 @@ internal static class UninstallRunner
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
-                    // Conformity: no path resolution through the working directory.
+                    // avoid dragging the uninstaller's working directory into the child:
                     WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System),
                 },
                 EnableRaisingEvents = true,

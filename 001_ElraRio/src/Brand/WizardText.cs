@@ -167,7 +167,7 @@ internal static class WizardText
 
     /// <summary>Load the embedded `wizard_strings_{code}.json` (one JSON object of key → string).
     /// Resource names are the project-relative paths with separators dotted —
-    /// "Service.wizard_strings_en.json" — so the loader matches on that suffix rather than
+    /// "ElraRio.Installer.src.Brand.wizard_strings_en.json" — so the loader matches on that suffix rather than
     /// hard-coding the directory. A missing/invalid file yields an empty map (callers fall back).</summary>
     private static Dictionary<string, string> Load(string code)
     {
