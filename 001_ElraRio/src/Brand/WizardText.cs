@@ -102,7 +102,7 @@ internal static class WizardText
     internal static void ApplyTo(Window window, params FrameworkElement[] monoText)
     {
         if (!IsRightToLeft) return;
-        window.FlowDirection = System.Windows.FlowDirection.RightToLeft;
+        window.FlowDirection = FlowDirection.RightToLeft;
         if (window.TryFindResource("FontUiRegular") is System.Windows.Media.FontFamily uiFamily)
             foreach (var e in monoText)
                 System.Windows.Documents.TextElement.SetFontFamily(e, uiFamily);
@@ -207,7 +207,7 @@ internal static class WizardText
             string run = m.Value;
             // Pure digit or punctuation runs such as "3 / 5" or "3.11" are left unmarked. Only
             // runs with a letter get LRM marks.
-            if (!run.Any(char.IsLetter)) return run;                       // "." in "3.11" / "%" stay put
+            if (!run.Any(char.IsLetter)) return run;
             int b = m.Index, e = m.Index + run.Length;
             // Skips a run already surrounded by marks, which keeps repeat calls from nesting
             // marks.
@@ -219,7 +219,7 @@ internal static class WizardText
             // Trailing "." and ":" and an unmatched ")" move outside, so "ElraRio:" becomes LRM +
             // "ElraRio" + LRM + ":".
             while (run.Length > 0 &&
-                   (run[^1] == '.' || run[^1] == ':' || (run[^1] == ')' && !run.Contains('(')))) // trailing "." / ":" stay outside the marks
+                   (run[^1] == '.' || run[^1] == ':' || (run[^1] == ')' && !run.Contains('('))))
             {
                 closing = run[^1] + closing; run = run[..^1];
             }
@@ -232,7 +232,7 @@ internal static class WizardText
 
 /// <summary><c>{local:T Key}</c> — the XAML-side counterpart of <c>WizardText.T("Key")</c>.</summary>
 [MarkupExtensionReturnType(typeof(string))]
-public sealed class TExtension : System.Windows.Markup.MarkupExtension
+public sealed class TExtension : MarkupExtension
 {
     public string Key { get; set; } = "";
     public TExtension() { }

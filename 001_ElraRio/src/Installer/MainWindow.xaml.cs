@@ -126,7 +126,7 @@ namespace ElraRio.Installer
                 DoneBody.Text = failure;
                 // The box is also unticked so that Finish, which reads only IsChecked, never
                 // launches the app after a failure.
-                LaunchBox.IsChecked = false; // never launch after a failure
+                LaunchBox.IsChecked = false;
                 LaunchBox.Visibility = Visibility.Collapsed;
             }
 
